@@ -3,6 +3,7 @@
  * already being cast, is missing or can't be cast, or when no valid target is found.
  */
 using RimWorld;
+using Verse;
 using Verse.AI;
 
 namespace AnomalyLich;
