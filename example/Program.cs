@@ -1,4 +1,4 @@
-// The host's part: loads the mod from the repository root through the host stand-in, makes a small
+// The host's part: loads the mod through the host stand-in, makes a small
 // player map with colonists, loose books and full bookcases, fires the lich attack and ticks the map
 // until the crows have stolen, printing what happens as it comes.
 using System;
