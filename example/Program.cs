@@ -1,6 +1,4 @@
-// The host's part: loads the mod through the host stand-in, makes a small
-// player map with colonists, loose books and full bookcases, fires the lich attack and ticks the map
-// until the crows have stolen, printing what happens as it comes.
+// Fires the lich attack on a small colony map through the host stand-in and prints what happens.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in of the game host: jobs, job drivers and toils, think trees, mental states,
-// reachability and reservation checks. Not the game itself: only what the mod and its files use.
+// Stand-in of the game host, only what the mod uses: jobs, think trees, mental states and reservations.
 namespace Verse.AI;
 
 public enum PathEndMode { OnCell, Touch, ClosestTouch, InteractionCell }
@@ -170,8 +169,8 @@ public static class ReservationUtility
         p.Map != null && (target.Thing == null || !p.Map.reservations.TryGetValue(target.Thing, out var other) || other == p);
     public static bool CanReserveAndReach(this Pawn p, LocalTargetInfo target, PathEndMode peMode, Danger maxDanger) =>
         p.CanReserve(target) && p.CanReach(target, peMode, maxDanger);
-    public static bool Reserve(this Pawn p, LocalTargetInfo target, Job job, int maxPawns = 1, int stackCount = -1,
-        ReservationLayerDef layer = null, bool errorOnFailed = true, bool ignoreOtherReservations = false)
+    public static bool Reserve(this Pawn p, LocalTargetInfo target, Job job, int maxPawns, int stackCount,
+        ReservationLayerDef layer, bool errorOnFailed, bool ignoreOtherReservations)
     {
         if (!p.CanReserve(target))
         {

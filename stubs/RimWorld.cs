@@ -1,5 +1,4 @@
-// Stand-in of the game host: the game's own namespace: its DefOf classes and defs,
-// incidents, conditions, factions, mutants, royalty, psylinks, abilities and the host's job drivers. Not the game itself: only what the mod and its files use.
+// Stand-in of the game host, only what the mod uses: its defs, incidents, factions, royalty and abilities.
 namespace RimWorld;
 
 [AttributeUsage(AttributeTargets.Class)] public class DefOf : Attribute { }
@@ -214,7 +213,7 @@ public class Hediff_Psylink : Hediff_Level
         base.SetLevelTo(targetLevel);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TryGiveAbilityOfLevel(int abilityLevel, bool sendLetter = true)
+    public void TryGiveAbilityOfLevel(int abilityLevel)
     {
         var def = DefDatabase<AbilityDef>.AllDefs.FirstOrDefault(a => a.level == abilityLevel && pawn.abilities.GetAbility(a) == null);
         if (def != null) pawn.abilities.GainAbility(def);
@@ -242,7 +241,7 @@ public class Pawn_ApparelTracker : IThingHolder
     public readonly ThingOwner wornApparel;
     public Pawn_ApparelTracker(Pawn pawn) { this.pawn = pawn; wornApparel = new ThingOwner(this); }
     public void Wear(Apparel apparel) { wornApparel.TryAdd(apparel); apparel.Wearer = pawn; }
-    public void DropAll(IntVec3 pos, bool forbid = true, bool dropLocked = true)
+    public void DropAll(IntVec3 pos)
     {
         foreach (Apparel a in wornApparel.ToList()) { a.Wearer = null; GenPlace.TryPlaceThing(a, pos, pawn.MapHeld, ThingPlaceMode.Near); }
     }
@@ -250,7 +249,7 @@ public class Pawn_ApparelTracker : IThingHolder
 
 public static class StatExtension
 {
-    public static float GetStatValue(this Thing thing, StatDef stat, bool applyPostProcess = true, int cacheStaleAfterTicks = -1) =>
+    public static float GetStatValue(this Thing thing, StatDef stat) =>
         thing.def.statBases.Find(s => s.stat == stat)?.value ?? stat.defaultBaseValue;
 }
 public static class PawnUtility

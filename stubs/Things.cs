@@ -1,5 +1,4 @@
-// Stand-in of the game host: things, comps, holders, skyfallers, verbs, pawns and
-// their trackers, hediffs and saving (Scribe). Not the game itself: only what the mod and its files use.
+// Stand-in of the game host, only what the mod uses: things, verbs, pawns, hediffs and saving.
 namespace Verse;
 
 public interface IThingHolder { }
@@ -215,7 +214,6 @@ public class Pawn : ThingWithComps
         health.HealthTick();
         if (!Spawned) return;
         mindState.mentalStateHandler.MentalStateHandlerTick();
-        if (!Spawned) return;
         jobs.JobTrackerTick();
         abilities.abilities.ForEach(a => a.AbilityTick());
     }
@@ -270,7 +268,7 @@ public class Pawn_EquipmentTracker : IThingHolder
     readonly Pawn pawn;
     public readonly ThingOwner equipment;
     public Pawn_EquipmentTracker(Pawn pawn) { this.pawn = pawn; equipment = new ThingOwner(this); }
-    public void DropAllEquipment(IntVec3 pos, bool forbid = true, bool dropLocked = true)
+    public void DropAllEquipment(IntVec3 pos)
     {
         foreach (var t in equipment.ToList()) GenPlace.TryPlaceThing(t, pos, pawn.MapHeld, ThingPlaceMode.Near);
     }

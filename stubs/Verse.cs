@@ -1,9 +1,7 @@
-// Stand-in of the game host: defs and their XML loader, the mod loader, DefOf
-// filling, translations, letters, messages, the log, cells, the map and its grids, spawning and
-// placing, cell searches, reachability, weather events, effecters, motes and Rand. Not the game itself: only what the mod and its files use.
+// Stand-in of the game host, only what the mod uses: defs, mod loading, the map, cells and spawning.
 namespace Verse;
 
-public class Def { public string defName, label, description; public override string ToString() => defName; }
+public class Def { public string defName, label; public override string ToString() => defName; }
 public class ThingDef : Def
 {
     public Type thingClass = typeof(ThingWithComps);
@@ -207,7 +205,7 @@ public record Message(string text, LookTargets lookTargets, MessageTypeDef def);
 public static class Messages
 {
     public static readonly List<Message> messages = new();
-    public static void Message(string text, LookTargets lookTargets, MessageTypeDef def, bool historical = true) =>
+    public static void Message(string text, LookTargets lookTargets, MessageTypeDef def) =>
         messages.Add(new Message(text, lookTargets, def));
 }
 
@@ -243,16 +241,14 @@ public record struct IntVec3(int x, int y, int z)
     public override string ToString() => $"({x}, {y}, {z})";
 }
 public record struct IntRange(int min, int max) { public int RandomInRange => Rand.RangeInclusive(min, max); }
-public record struct Rot4(int AsInt) { public static Rot4 North => new(0); public static Rot4 East => new(1); }
+public record struct Rot4(int AsInt) { public static Rot4 East => new(1); }
 
 public enum Danger { None, Some, Deadly }
 public enum TraverseMode { ByPawn, PassDoors, NoPassClosedDoors }
 public struct TraverseParms
 {
-    public Pawn pawn; public TraverseMode mode; public Danger maxDanger;
-    public static TraverseParms For(Pawn pawn, Danger maxDanger = Danger.Deadly) => new() { pawn = pawn, maxDanger = maxDanger };
-    public static TraverseParms For(TraverseMode mode, Danger maxDanger = Danger.Deadly, bool canBashDoors = false, bool alwaysUseAvoidGrid = false, bool canBashFences = false) =>
-        new() { mode = mode, maxDanger = maxDanger };
+    public static TraverseParms For(Pawn pawn, Danger maxDanger = Danger.Deadly) => default;
+    public static TraverseParms For(TraverseMode mode, Danger maxDanger, bool canBashDoors, bool alwaysUseAvoidGrid, bool canBashFences) => default;
 }
 public class Region { }
 public enum ThingPlaceMode { Direct, Near }
