@@ -191,7 +191,7 @@ public class Pawn_RoyaltyTracker
     public readonly Dictionary<Faction, RoyalTitleDef> titles = new();
     public readonly Dictionary<Faction, Pawn> heirs = new();
     public Pawn_RoyaltyTracker(Pawn pawn) => this.pawn = pawn;
-    public void SetTitle(Faction faction, RoyalTitleDef title, bool grantRewards, bool rewardsOnlyForNewestTitle = false, bool sendLetter = true)
+    public void SetTitle(Faction faction, RoyalTitleDef title, bool grantRewards, bool rewardsOnlyForNewestTitle, bool sendLetter)
     {
         titles[faction] = title;
         AssignHeirIfNone(title, faction);

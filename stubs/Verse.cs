@@ -54,15 +54,14 @@ public static class LoadedModManager
     static List<Type> types;
     static ModContentPack content;
 
-    // The host's own defs that the mod names.
     const string HostDefs = """
         <Defs>
-          <HediffDef><defName>PsychicAmplifier</defName><label>psylink</label><hediffClass>Hediff_Psylink</hediffClass><maxSeverity>6</maxSeverity></HediffDef>
-          <MutantDef><defName>Shambler</defName><label>shambler</label></MutantDef>
+          <HediffDef><defName>PsychicAmplifier</defName><hediffClass>Hediff_Psylink</hediffClass><maxSeverity>6</maxSeverity></HediffDef>
+          <MutantDef><defName>Shambler</defName></MutantDef>
           <ThingDef><defName>FlyerArrival</defName><thingClass>Skyfaller_FlyingPawn</thingClass></ThingDef>
-          <ThingDef><defName>Human</defName><label>human</label><thingClass>Pawn</thingClass><race /></ThingDef>
-          <ThingDef><defName>Corpse</defName><label>corpse</label><thingClass>Corpse</thingClass></ThingDef>
-          <GameConditionDef><defName>GrayPall</defName><label>gray pall</label></GameConditionDef>
+          <ThingDef><defName>Human</defName><thingClass>Pawn</thingClass><race /></ThingDef>
+          <ThingDef><defName>Corpse</defName><thingClass>Corpse</thingClass></ThingDef>
+          <GameConditionDef><defName>GrayPall</defName></GameConditionDef>
           <LetterDef><defName>ThreatBig</defName></LetterDef>
           <LetterDef><defName>PositiveEvent</defName></LetterDef>
           <MessageTypeDef><defName>NegativeEvent</defName></MessageTypeDef>
@@ -212,7 +211,6 @@ public static class Messages
 public class TickManager
 {
     public int TicksGame;
-    // Every spawned thing of every map ticks once.
     public void DoSingleTick()
     {
         TicksGame++;
@@ -265,32 +263,25 @@ public struct ThingRequest
     };
 }
 
-public readonly struct TargetInfo
+public readonly record struct TargetInfo(Thing Thing, IntVec3 cell, Map map)
 {
-    public readonly Thing Thing; readonly IntVec3 cell; readonly Map map;
-    public TargetInfo(Thing thing) { Thing = thing; cell = IntVec3.Invalid; map = null; }
-    public TargetInfo(IntVec3 cell, Map map) { Thing = null; this.cell = cell; this.map = map; }
+    public TargetInfo(Thing thing) : this(thing, IntVec3.Invalid, null) { }
+    public TargetInfo(IntVec3 cell, Map map) : this(null, cell, map) { }
     public IntVec3 Cell => Thing?.Position ?? cell;
     public Map Map => Thing?.Map ?? map;
     public static implicit operator TargetInfo(Thing thing) => new(thing);
 }
-public readonly struct LocalTargetInfo
+public readonly record struct LocalTargetInfo(Thing Thing, IntVec3 cell)
 {
-    readonly Thing thing; readonly IntVec3 cell;
-    public LocalTargetInfo(Thing thing) { this.thing = thing; cell = IntVec3.Invalid; }
-    public LocalTargetInfo(IntVec3 cell) { thing = null; this.cell = cell; }
+    public LocalTargetInfo(Thing thing) : this(thing, IntVec3.Invalid) { }
+    public LocalTargetInfo(IntVec3 cell) : this(null, cell) { }
     public static LocalTargetInfo Invalid => new(IntVec3.Invalid);
-    public Thing Thing => thing;
-    public Pawn Pawn => thing as Pawn;
-    public IntVec3 Cell => thing?.Position ?? cell;
-    public bool IsValid => thing != null || cell.IsValid;
-    public TargetInfo ToTargetInfo(Map map) => thing != null ? new TargetInfo(thing) : new TargetInfo(cell, map);
+    public Pawn Pawn => Thing as Pawn;
+    public IntVec3 Cell => Thing?.Position ?? cell;
+    public bool IsValid => Thing != null || cell.IsValid;
+    public TargetInfo ToTargetInfo(Map map) => new(Thing, cell, map);
     public static implicit operator LocalTargetInfo(Thing thing) => new(thing);
     public static implicit operator LocalTargetInfo(IntVec3 cell) => new(cell);
-    public static bool operator ==(LocalTargetInfo a, LocalTargetInfo b) => a.thing == b.thing && a.cell == b.cell;
-    public static bool operator !=(LocalTargetInfo a, LocalTargetInfo b) => !(a == b);
-    public override bool Equals(object obj) => obj is LocalTargetInfo o && o == this;
-    public override int GetHashCode() => HashCode.Combine(thing, cell);
 }
 
 public class Map : IIncidentTarget

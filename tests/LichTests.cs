@@ -20,6 +20,9 @@ public class LichTests
 
     static void Tick(int n) { for (int i = 0; i < n; i++) Find.TickManager.DoSingleTick(); }
 
+    static Pawn Spawn(PawnKindDef kind, Faction faction, int x, Map map) =>
+        (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(kind, faction), new IntVec3(x, 0, 15), map);
+
     static Building_Bookcase Bookcase(Map map, int x, int z) =>
         (Building_Bookcase)GenSpawn.Spawn(new ThingDef { label = "bookcase", thingClass = typeof(Building_Bookcase) }, new IntVec3(x, 0, z), map);
 
@@ -83,7 +86,7 @@ public class LichTests
     public void BookValidityBranches()
     {
         var map = NewMap();
-        var crow = (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Crow, Faction.OfEntities), new IntVec3(5, 0, 5), map);
+        var crow = Spawn(PawnKindDefOfLocal.Crow, Faction.OfEntities, 5, map);
         var book = ThingMaker.MakeThing(new ThingDef { thingClass = typeof(Book) });
         Assert.False(Utility.IsBookValid(book, crow));
         var bookcase = Bookcase(map, 8, 8);
@@ -93,17 +96,36 @@ public class LichTests
         Assert.False(Utility.IsBookValid(book, crow));
         crow.carryTracker.innerContainer.TryAdd(book);
         Assert.True(Utility.IsBookValid(book, crow));
+        book.Destroy();
+        Assert.False(Utility.IsBookValid(book, crow));
+        crow.mindState.mentalStateHandler.TryStartMentalState(MentalStateDefOfLocal.StealBooks);
+        Tick(500);
+        Assert.Null(crow.MentalState);
+    }
+
+    [Fact]
+    public void SpawnerPicksBookClusterAndCapsCrows()
+    {
+        var map = NewMap();
+        var bookDef = new ThingDef { thingClass = typeof(Book) };
+        foreach (var x in new[] { 8, 20, 21 }) GenSpawn.Spawn(bookDef, new IntVec3(x, 0, x == 8 ? 8 : 20), map);
+        foreach (var (x, z) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) }) Bookcase(map, x, z);
+        for (int x = 2; x < 16; x++) { Bookcase(map, x, 24); Bookcase(map, x, 26); }
+        DefDatabase<IncidentDef>.GetNamed("LichAttack").Worker.TryExecute(new IncidentParms { target = map });
+        Assert.Equal(new IntVec3(20, 0, 20), map.spawnedThings.OfType<LichSpawner>().Single().Position);
+        Tick(5100);
+        Assert.Equal(30, map.mapPawns.AllPawns.Count(p => p.kindDef == PawnKindDefOfLocal.Crow));
     }
 
     [Fact]
     public void LichRaisesShamblersAndDiesIntoSkull()
     {
         var map = NewMap();
-        var lich = (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Lich, Faction.OfEntities), new IntVec3(15, 0, 15), map);
+        var lich = Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
         var raise = lich.abilities.abilities[0];
         for (int i = 0; i < 3; i++)
         {
-            var dead = (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer), new IntVec3(17 + i, 0, 15), map);
+            var dead = Spawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer, 17 + i, map);
             dead.Kill(null);
             Assert.Equal(i == 2, raise.Activate(lich, lich));
         }
@@ -116,11 +138,49 @@ public class LichTests
     }
 
     [Fact]
+    public void LichCastsLightningAndCrowsButNotUnderRoof()
+    {
+        var map = NewMap();
+        var lich = Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
+        var colonist = Spawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer, 20, map);
+        map.roofGrid[map.Index(colonist.Position)] = true;
+        Tick(3);
+        Assert.Empty(map.weatherManager.eventHandler.LiveEventsListForReading);
+        map.roofGrid[map.Index(colonist.Position)] = false;
+        Tick(3);
+        Assert.Single(map.weatherManager.eventHandler.LiveEventsListForReading);
+        Assert.InRange(map.spawnedThings.Count(t => t.def == ThingDefOf.FlyerArrival), 3, 4);
+    }
+
+    [Fact]
+    public void LichAuraBindsNearShamblersAndDispersionTurnsDamageToEntropy()
+    {
+        var map = NewMap();
+        var lich = Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
+        var near = Spawn(PawnKindDefOfLocal.ShamblerLichCultist, Faction.OfEntities, 18, map);
+        var far = Spawn(PawnKindDefOfLocal.ShamblerLichCultist, Faction.OfEntities, 28, map);
+        var other = Spawn(PawnKindDefOfLocal.ShamblerLichCultist, Faction.OfPlayer, 16, map);
+        StatDefOf.PsychicSensitivity.defaultBaseValue = 0.5f;
+        lich.TakeDamage(new DamageInfo(3));
+        StatDefOf.PsychicSensitivity.defaultBaseValue = 1f;
+        Tick(1);
+        var bond = DefDatabase<HediffDef>.GetNamed("Lich_Bond");
+        Assert.Equal(0.5f, near.health.hediffSet.GetFirstHediffOfDef(bond).Severity);
+        Assert.Null(far.health.hediffSet.GetFirstHediffOfDef(bond));
+        Assert.Null(other.health.hediffSet.GetFirstHediffOfDef(bond));
+        Assert.Equal(0.1f, lich.health.hediffSet.hediffs.Single(h => h is Hediff_PsionicDispersion).Severity, 3);
+        Assert.Contains(map.motes, m => m.text == "Dispersed");
+        Assert.Equal(RotStage.Fresh, near.mutant.rotStage);
+        near.jobs.StartJob(null);
+        Assert.StartsWith("Warning", Log.entries.Last());
+    }
+
+    [Fact]
     public void SkullCastsLightning()
     {
         var map = NewMap();
-        var wearer = (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer), new IntVec3(5, 0, 5), map);
-        var target = GenSpawn.Spawn(PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Crow, Faction.OfEntities), new IntVec3(9, 0, 9), map);
+        var wearer = Spawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer, 5, map);
+        var target = Spawn(PawnKindDefOfLocal.Crow, Faction.OfEntities, 9, map);
         var skull = (Apparel)ThingMaker.MakeThing(ThingDefOfLocal.Apparel_LichSkull);
         wearer.apparel.Wear(skull);
         Assert.True(skull.Verb.TryStartCastOn(target));
