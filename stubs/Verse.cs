@@ -179,7 +179,6 @@ public static class GenText
 public static class Log
 {
     public static readonly List<string> entries = new();
-    public static void Message(string text) => entries.Add(text);
     public static void Warning(string text) => entries.Add("Warning: " + text);
     public static void Error(string text) => entries.Add("Error: " + text);
 }

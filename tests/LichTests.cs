@@ -187,5 +187,7 @@ public class LichTests
         Assert.Equal(3, map.weatherManager.eventHandler.LiveEventsListForReading.Count);
         map.roofGrid[map.Index(target.Position)] = true;
         Assert.False(skull.Verb.ValidateTarget(target));
+        skull.Verb.OnGUI(target);
+        Assert.Same(TexCommand.CannotShoot, GenUI.mouseAttachment);
     }
 }
