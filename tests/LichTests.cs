@@ -108,7 +108,7 @@ public class LichTests
     {
         var map = NewMap();
         var bookDef = new ThingDef { thingClass = typeof(Book) };
-        foreach (var x in new[] { 8, 20, 21 }) GenSpawn.Spawn(bookDef, new IntVec3(x, 0, x == 8 ? 8 : 20), map);
+        foreach (var (x, z) in new[] { (8, 8), (20, 20), (21, 20) }) GenSpawn.Spawn(bookDef, new IntVec3(x, 0, z), map);
         foreach (var (x, z) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) }) Bookcase(map, x, z);
         for (int x = 2; x < 16; x++) { Bookcase(map, x, 24); Bookcase(map, x, 26); }
         DefDatabase<IncidentDef>.GetNamed("LichAttack").Worker.TryExecute(new IncidentParms { target = map });
@@ -141,7 +141,7 @@ public class LichTests
     public void LichCastsLightningAndCrowsButNotUnderRoof()
     {
         var map = NewMap();
-        var lich = Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
+        Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
         var colonist = Spawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer, 20, map);
         map.roofGrid[map.Index(colonist.Position)] = true;
         Tick(3);
