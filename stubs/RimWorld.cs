@@ -95,7 +95,6 @@ public class Apparel : ThingWithComps
 {
     public Pawn Wearer;
     Verb verb;
-    // The verb of the worn thing: its caster is the wearer, its source the apparel.
     public Verb Verb
     {
         get
@@ -342,7 +341,6 @@ public class Ability
         job.ability = this;
         return job;
     }
-    // Applies every comp when all of them accept the target, then cools down.
     public bool Activate(LocalTargetInfo target, LocalTargetInfo dest)
     {
         if (!comps.TrueForAll(c => c.CanApplyOn(target, dest))) return false;
@@ -365,7 +363,6 @@ public class CompAbilityEffect_OnlyTargetHostiles : CompAbilityEffect
     public override bool AICanTargetNow(LocalTargetInfo target) => target.Thing != null && target.Thing.HostileTo(parent.pawn);
 }
 
-// Casts on the closest hostile pawn in range that every comp accepts for AI.
 public class JobGiver_AICastAbility : ThinkNode_JobGiver
 {
     protected AbilityDef ability;

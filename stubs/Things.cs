@@ -415,7 +415,6 @@ public static class HediffMaker
 public interface IExposable { void ExposeData(); }
 public enum LoadSaveMode { Inactive, Saving, LoadingVars }
 
-// Saves and loads an IExposable as a plain XML document; references are thing ids.
 public static class Scribe
 {
     public static LoadSaveMode mode;

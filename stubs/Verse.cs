@@ -72,8 +72,6 @@ public static class LoadedModManager
         </Defs>
         """;
 
-    // Loads the mod folder once per process: defs, translations, DefOf fields, the Mod classes
-    // (which apply their patches) and the static constructors.
     public static ModContentPack Load(string rootDir, Assembly modAssembly)
     {
         if (content != null) return content;
@@ -126,8 +124,6 @@ public static class LoadedModManager
         else set(def);
     });
 
-    // Element names fill fields; <li> fills lists; a Class attribute picks a subclass; def names
-    // are resolved after every file is read.
     static object Read(XmlElement node, Type type)
     {
         var className = node.GetAttribute("Class");
