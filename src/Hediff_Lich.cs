@@ -50,7 +50,7 @@ public class Hediff_Lich : HediffWithComps
 
     public override void Notify_PawnDied(DamageInfo? dinfo, Hediff culprit = null)
     {
-        effecter.ForceEnd();
+        effecter?.ForceEnd();
         // Held position and map are used, so the drops, strike and letter still land at the body's
         // place when it sits inside a holder.
         var eff = EffecterDefOfLocal.LichDeath.Spawn(pawn.PositionHeld, pawn.MapHeld);

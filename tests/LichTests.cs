@@ -133,7 +133,10 @@ public class LichTests
         Tick(1);
         lich.Kill(null);
         Assert.True(lich.Corpse.Destroyed);
-        Assert.Contains(map.spawnedThings, t => t.def == ThingDefOfLocal.Apparel_LichSkull);
+        var late = Spawn(PawnKindDefOfLocal.Crow, Faction.OfEntities, 5, map);
+        late.health.AddHediff(MutantDefOfLocal.Lich.hediff);
+        late.Kill(null);
+        Assert.Equal(2, map.spawnedThings.Count(t => t.def == ThingDefOfLocal.Apparel_LichSkull));
         Assert.Equal("Lich destroyed", Find.LetterStack.letters.Last().label);
     }
 
