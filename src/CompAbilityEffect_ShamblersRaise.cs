@@ -111,12 +111,12 @@ public class CompAbilityEffect_CrowsAttack : CompAbilityEffect_OnlyTargetHostile
         }
 
         // The bound is re-rolled on each pass, but only the roll at i = 3 decides. A 3 stops there
-        // and a 4 allows one more, so 3 or 4 crows appear.
+        // and a 4 allows one more, so 3 or 4 crows are tried.
         for (int i = 0; i < Rand.RangeInclusive(3, 4); i++)
         {
             var pawn = PawnGenerator.GeneratePawn(PawnKindDefOfLocal.Crow, Faction.OfEntities);
-            CellFinder.TryFindRandomCellNear(target.Cell, parent.pawn.Map, 3,
-                x => !x.Roofed(parent.pawn.Map), out var spawnPosition);
+            if (!CellFinder.TryFindRandomCellNear(target.Cell, parent.pawn.Map, 3,
+                x => !x.Roofed(parent.pawn.Map), out var spawnPosition)) continue;
             var skyfaller = SkyfallerMaker.MakeSkyfaller(ThingDefOf.FlyerArrival, pawn);
             GenPlace.TryPlaceThing(skyfaller, spawnPosition, parent.pawn.Map,
                 ThingPlaceMode.Near);

@@ -144,7 +144,7 @@ public class LichTests
     public void LichCastsLightningAndCrowsButNotUnderRoof()
     {
         var map = NewMap();
-        Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
+        var lich = Spawn(PawnKindDefOfLocal.Lich, Faction.OfEntities, 15, map);
         var colonist = Spawn(PawnKindDefOfLocal.Crow, Faction.OfPlayer, 20, map);
         map.roofGrid[map.Index(colonist.Position)] = true;
         Tick(3);
@@ -153,6 +153,10 @@ public class LichTests
         Tick(3);
         Assert.Single(map.weatherManager.eventHandler.LiveEventsListForReading);
         Assert.InRange(map.spawnedThings.Count(t => t.def == ThingDefOf.FlyerArrival), 3, 4);
+        Array.Fill(map.roofGrid, true);
+        lich.lord = new();
+        lich.abilities.abilities[2].Activate(colonist, colonist);
+        Assert.Empty(lich.lord.ownedPawns);
     }
 
     [Fact]
