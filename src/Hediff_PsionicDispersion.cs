@@ -18,6 +18,7 @@ public class Hediff_PsionicDispersion : HediffWithComps
 
     public override void Tick()
     {
+        base.Tick();
         // Severity follows the entropy relative value but never drops below the def's minimum.
         Severity = Mathf.Max(def.minSeverity, EntropyAmount);
     }

@@ -175,7 +175,9 @@ public class LichTests
         Assert.Equal(0.5f, near.health.hediffSet.GetFirstHediffOfDef(bond).Severity);
         Assert.Null(far.health.hediffSet.GetFirstHediffOfDef(bond));
         Assert.Null(other.health.hediffSet.GetFirstHediffOfDef(bond));
-        Assert.Equal(0.1f, lich.health.hediffSet.hediffs.Single(h => h is Hediff_PsionicDispersion).Severity, 3);
+        var dispersion = lich.health.hediffSet.hediffs.Single(h => h is Hediff_PsionicDispersion);
+        Assert.Equal(0.1f, dispersion.Severity, 3);
+        Assert.Equal(1, dispersion.ageTicks);
         Assert.Contains(map.motes, m => m.text == "Dispersed");
         Assert.Equal(RotStage.Fresh, near.mutant.rotStage);
         near.jobs.StartJob(null);
