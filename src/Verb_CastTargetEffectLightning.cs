@@ -36,6 +36,10 @@ public class Verb_CastTargetEffectLightning : Verb_CastTargetEffect
                     if (!verbProps.invalidTargetPawn.NullOrEmpty())
                         Widgets.MouseAttachedLabel(verbProps.invalidTargetPawn.CapitalizeFirst());
                 }
+                else
+                {
+                    base.OnGUI(target);
+                }
             }
             else
             {

@@ -194,6 +194,8 @@ public class LichTests
         wearer.apparel.Wear(skull);
         Assert.True(skull.Verb.TryStartCastOn(target));
         Assert.Equal(3, map.weatherManager.eventHandler.LiveEventsListForReading.Count);
+        skull.Verb.OnGUI(target);
+        Assert.Same(TexCommand.Attack, GenUI.mouseAttachment);
         map.roofGrid[map.Index(target.Position)] = true;
         Assert.False(skull.Verb.ValidateTarget(target));
         skull.Verb.OnGUI(target);
