@@ -16,9 +16,9 @@ public class CompTargetEffect_Lightning : CompTargetEffect
         {
             // A failed search skips that strike, so only one or two strikes may land.
             if (CellFinder.TryFindRandomCellNear(target.Position, target.Map, 2,
-                    x => !x.Roofed(target.Map), out var spawnPosition))
+                    x => !x.Roofed(target.Map), out var strikeCell))
             {
-                target.Map.weatherManager.eventHandler.AddEvent(new WeatherEvent_LightningStrike(target.Map, spawnPosition));
+                target.Map.weatherManager.eventHandler.AddEvent(new WeatherEvent_LightningStrike(target.Map, strikeCell));
             }
         }
     }

@@ -33,9 +33,9 @@ public class LichSpawner : GroundSpawner
         // lasting one tick.
         if (Rand.MTBEventOccurs(5, 60f, 1f))
         {
-            if (CellFinder.TryFindRandomCellNear(Position, Map, 4, x => !x.Roofed(Map), out var spawnPosition))
+            if (CellFinder.TryFindRandomCellNear(Position, Map, 4, x => !x.Roofed(Map), out var strikeCell))
             {
-                Map.weatherManager.eventHandler.AddEvent(new WeatherEvent_LightningStrike(Map, spawnPosition));
+                Map.weatherManager.eventHandler.AddEvent(new WeatherEvent_LightningStrike(Map, strikeCell));
             }
         }
     }
@@ -62,23 +62,23 @@ public class LichSpawner : GroundSpawner
                     TraverseParms.For(pawn, Danger.Deadly), null, null,
                     out var spawnPosition))
             {
-                var pawn2 = PawnGenerator.GeneratePawn(PawnKindDefOfLocal.ShamblerLichCultist, Faction.OfEntities);
-                GenSpawn.Spawn(pawn2, spawnPosition, map);
-                lord.AddPawn(pawn2);
+                var cultist = PawnGenerator.GeneratePawn(PawnKindDefOfLocal.ShamblerLichCultist, Faction.OfEntities);
+                GenSpawn.Spawn(cultist, spawnPosition, map);
+                lord.AddPawn(cultist);
             }
         }
     }
 
     private void SpawnBookCrows(Map map, IntVec3 loc)
     {
-        var list = map.listerThings.ThingsMatching(ThingRequest.ForGroup(ThingRequestGroup.BookshelfUser));
+        var bookshelfUsers = map.listerThings.ThingsMatching(ThingRequest.ForGroup(ThingRequestGroup.BookshelfUser));
         // Crows are capped at 30, and only successful placements count down. Example: with 40
         // bookshelf users, the loop stops after the 30th crow. A shelf with no reachable unroofed
         // cell within 10 gives no crow.
-        var spawnAmount = Mathf.Min(list.Count, 30);
-        foreach (var bookShelfUsers in list)
+        var spawnAmount = Mathf.Min(bookshelfUsers.Count, 30);
+        foreach (var bookshelfUser in bookshelfUsers)
         {
-            if (CellFinder.TryFindRandomReachableNearbyCell(bookShelfUsers.Position, map, 10,
+            if (CellFinder.TryFindRandomReachableNearbyCell(bookshelfUser.Position, map, 10,
                     TraverseParms.For(TraverseMode.NoPassClosedDoors, Danger.Deadly, false, false, true),
                     x => !x.Roofed(map), null, out var spawnPosition))
             {

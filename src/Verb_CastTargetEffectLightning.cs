@@ -20,17 +20,17 @@ public class Verb_CastTargetEffectLightning : Verb_CastTargetEffect
             var pawn = target.Pawn;
             if (pawn != null)
             {
-                // Here roofed serves as the reject flag. It starts as whether the cell is roofed
-                // and is set true as soon as any CompTargetEffect refuses the pawn.
-                var roofed = target.Cell.Roofed(Caster.Map);
+                // The reject flag starts as whether the cell is roofed and is set true as soon as
+                // any CompTargetEffect refuses the pawn.
+                var rejected = target.Cell.Roofed(Caster.Map);
                 foreach (var compTarget in EquipmentSource.GetComps<CompTargetEffect>())
                 {
                     if (compTarget.CanApplyOn(pawn)) continue;
-                    roofed = true;
+                    rejected = true;
                     break;
                 }
 
-                if (roofed)
+                if (rejected)
                 {
                     GenUI.DrawMouseAttachment(TexCommand.CannotShoot);
                     if (!verbProps.invalidTargetPawn.NullOrEmpty())

@@ -36,10 +36,10 @@ namespace AnomalyLich.AI.Jobs
             Toil toil = ToilMaker.MakeToil("Notify_MentalStateToil");
             toil.initAction = delegate
             {
-                MentalState_StealBooks mentalState_StealBooks = pawn.MentalState as MentalState_StealBooks;
-                if (mentalState_StealBooks != null)
+                MentalState_StealBooks mentalState = pawn.MentalState as MentalState_StealBooks;
+                if (mentalState != null)
                 {
-                    mentalState_StealBooks.Notify_BookHauled();
+                    mentalState.Notify_BookHauled();
                 }
             };
             // Atomic with the previous toil, so the notice follows the pickup without a break.
