@@ -28,8 +28,8 @@ public class CompAbilityEffect_ShamblersRaise : CompAbilityEffect
         // Counting stops at the third corpse within the ability range. Example: with range 10 and
         // corpses 4, 7 and 12 cells away, only two count, so the cast is refused.
         var count = 0;
-        var pawns = parent.pawn.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse);
-        foreach (Corpse corpse in pawns)
+        var corpses = parent.pawn.Map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse);
+        foreach (Corpse corpse in corpses)
         {
             if (corpse.Position.InHorDistOf(parent.pawn.Position, parent.def.verbProperties.range))
             {
@@ -49,9 +49,9 @@ public class CompAbilityEffect_ShamblersRaise : CompAbilityEffect
         base.Apply(target, dest);
         var lord = parent.pawn.lord;
         // The radial cells include the center, so a corpse under the caster is raised too.
-        foreach (IntVec3 intVec3 in GenRadial.RadialCellsAround(target.Cell, parent.def.verbProperties.range, true))
+        foreach (IntVec3 cell in GenRadial.RadialCellsAround(target.Cell, parent.def.verbProperties.range, true))
         {
-            var thingList = intVec3.GetThingList(parent.pawn.Map);
+            var thingList = cell.GetThingList(parent.pawn.Map);
             // The list is walked from the end, so changes to the cell's contents during
             // resurrection don't skip an entry.
             for (int i = thingList.Count - 1; i >= 0; i--)
@@ -120,12 +120,10 @@ public class CompAbilityEffect_CrowsAttack : CompAbilityEffect_OnlyTargetHostile
             var skyfaller = SkyfallerMaker.MakeSkyfaller(ThingDefOf.FlyerArrival, pawn);
             GenPlace.TryPlaceThing(skyfaller, spawnPosition, parent.pawn.Map,
                 ThingPlaceMode.Near);
-            var lord = parent.pawn.lord;
-            lord?.AddPawn(pawn);
+            parent.pawn.lord?.AddPawn(pawn);
             // Each crow starts a melee attack job right away, and its training and mind-state
             // targets are also set to the same target.
-            var meleeAttackAction = FloatMenuUtility.GetMeleeAttackAction(pawn, target, out _);
-            meleeAttackAction?.Invoke();
+            FloatMenuUtility.GetMeleeAttackAction(pawn, target, out _)?.Invoke();
             pawn.training.attackTarget = target.Thing;
             pawn.mindState.enemyTarget = target.Thing;
         }

@@ -53,7 +53,7 @@ public class Hediff_Lich : HediffWithComps
         effecter?.ForceEnd();
         // Held position and map are used, so the drops, strike and letter still land at the body's
         // place when it sits inside a holder.
-        var eff = EffecterDefOfLocal.LichDeath.Spawn(pawn.PositionHeld, pawn.MapHeld);
+        EffecterDefOfLocal.LichDeath.Spawn(pawn.PositionHeld, pawn.MapHeld);
         var thing = ThingMaker.MakeThing(ThingDefOfLocal.Apparel_LichSkull);
         GenPlace.TryPlaceThing(thing, pawn.PositionHeld, pawn.MapHeld,
             ThingPlaceMode.Near);

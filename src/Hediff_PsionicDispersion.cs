@@ -13,7 +13,7 @@ namespace AnomalyLich;
 public class Hediff_PsionicDispersion : HediffWithComps
 {
     private float EntropyAmount => pawn.psychicEntropy != null
-        ? (float)pawn.psychicEntropy.EntropyRelativeValue
+        ? pawn.psychicEntropy.EntropyRelativeValue
         : 0f;
 
     public override void Tick()
@@ -33,9 +33,8 @@ public class Hediff_PsionicDispersion : HediffWithComps
 
         // Example: 20 damage at sensitivity 2 adds 10 entropy. At sensitivity 0.5, the floor of 1
         // keeps it at 20.
-        float num = Mathf.Max(pawn.GetStatValue(StatDefOf.PsychicSensitivity), 1f);
-        var num2 = dinfo.Amount / (float)num;
-        pawn.psychicEntropy.TryAddEntropy(num2, null, true, true);
+        float sensitivity = Mathf.Max(pawn.GetStatValue(StatDefOf.PsychicSensitivity), 1f);
+        pawn.psychicEntropy.TryAddEntropy(dinfo.Amount / sensitivity, null, true, true);
         if (EntropyAmount < 1f)
         {
             if (pawn.Spawned)

@@ -46,9 +46,7 @@ namespace AnomalyLich.Patches
                 return true;
             }
 
-            RotStage rotStage = RotStage.Dessicated;
-
-            MutantUtility.SetPawnAsMutantInstantly(pawn, mutant, rotStage);
+            MutantUtility.SetPawnAsMutantInstantly(pawn, mutant, RotStage.Dessicated);
             return false;
         }
     }
