@@ -26,10 +26,7 @@ public class HediffComp_GiveHediffsInRangeLich : HediffComp_GiveHediffsInRange
         }
 
         // With the hide option on and the pawn undrafted, the mote is neither made nor maintained.
-        if (Props.hideMoteWhenNotDrafted && !parent.pawn.Drafted)
-        {
-        }
-        else
+        if (!Props.hideMoteWhenNotDrafted || parent.pawn.Drafted)
         {
             // A mote that has been destroyed is replaced with a new attached overlay.
             if (Props.mote != null && (mote == null || mote.Destroyed))
