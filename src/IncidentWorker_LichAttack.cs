@@ -5,7 +5,6 @@
  * books nearby and falls back to a random valid cell when no book sits on one.
  */
 using RimWorld;
-using UnityEngine;
 using Verse;
 
 namespace AnomalyLich;
@@ -43,8 +42,7 @@ public class IncidentWorker_LichAttack : IncidentWorker
             return false;
         }
 
-        var target = parms.target;
-        if (target is Map map)
+        if (parms.target is Map map)
         {
             if (CellFinder.TryFindRandomCell(map, x => CellValidator(map, x), out _))
             {
@@ -112,10 +110,9 @@ public class IncidentWorker_LichAttack : IncidentWorker
 
     private void MakeGrayPall(Map map)
     {
-        var gameCondition = map.GameConditionManager;
-        // Duration is in ticks, and rounding a whole float leaves it unchanged.
-        var duration = Mathf.RoundToInt(60000f);
+        // Duration is in ticks: one day.
+        var duration = GenDate.TicksPerDay;
         var condition = GameConditionMaker.MakeCondition(GameConditionDefOf.GrayPall, duration);
-        gameCondition.RegisterCondition(condition);
+        map.GameConditionManager.RegisterCondition(condition);
     }
 }

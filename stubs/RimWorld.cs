@@ -4,6 +4,7 @@ namespace RimWorld;
 [AttributeUsage(AttributeTargets.Class)] public class DefOf : Attribute { }
 [DefOf] public static class HediffDefOf { public static HediffDef PsychicAmplifier; }
 [DefOf] public static class ThingDefOf { public static ThingDef FlyerArrival, Human, Corpse; }
+public static class GenDate { public const int TicksPerDay = 60000; }
 [DefOf] public static class GameConditionDefOf { public static GameConditionDef GrayPall; }
 [DefOf] public static class LetterDefOf { public static LetterDef PositiveEvent, ThreatBig; }
 [DefOf] public static class MessageTypeDefOf { public static MessageTypeDef NegativeEvent; }
